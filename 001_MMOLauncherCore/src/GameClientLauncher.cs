@@ -30,6 +30,55 @@ public sealed class GameClientLauncher {
         }
     }
 
+    /// <summary>
+    /// Verifies and starts the current slot, then commits a pending slot once the client signals
+    /// ready, or stops the client and rolls a pending slot back when it does not.
+    /// </summary>
+    public async Task<GameLaunchResult> LaunchCurrentAsync(
+        IReadOnlyList<string>? arguments = null,
+        CancellationToken cancellationToken = default) {
+        ActivatedClientSlot? slot = await installationStore.GetLaunchSlotAsync(cancellationToken).ConfigureAwait(false);
+        if (slot is null) {
+            return new GameLaunchResult(false, "Es ist noch kein Client installiert.");
+        }
+        bool pending = slot.State.PendingSlot == slot.SlotId;
+        if (!await installationVerifier.VerifyAsync(slot, cancellationToken).ConfigureAwait(false)) {
+            if (pending) {
+                await TryRollbackPendingAsync(slot.SlotId, cancellationToken).ConfigureAwait(false);
+            } else {
+                await TryRecoverCorruptCurrentAsync(slot.SlotId, cancellationToken).ConfigureAwait(false);
+            }
+            return new GameLaunchResult(false,
+                "Die Client-Dateien sind beschädigt. Die vorherige funktionierende Version wurde wiederhergestellt.");
+        }
+
+        string nonce = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+        string signalDirectory = Directory.CreateDirectory(Path.Combine(installationStore.Root, "readiness")).FullName;
+        var challenge = new GameReadinessChallenge(Path.Combine(signalDirectory, nonce + ".json"), nonce, slot.SlotId, slot.TreeHash);
+        using Process process = Process.Start(CreateStartInfo(slot.ExecutablePath, arguments, challenge))
+            ?? throw new InvalidOperationException("The game client did not start.");
+        bool healthy;
+        try {
+            healthy = await healthProbe.WaitForHealthyAsync(process, challenge, healthTimeout, cancellationToken).ConfigureAwait(false);
+        } finally {
+            File.Delete(challenge.SignalPath);
+        }
+        if (healthy) {
+            if (pending) {
+                await installationStore.CommitPendingAsync(slot.SlotId, cancellationToken).ConfigureAwait(false);
+            }
+            return new GameLaunchResult(true, "Der Client hat seine Startbereitschaft bestätigt.");
+        }
+
+        bool stopped = await TerminateAsync(process).ConfigureAwait(false);
+        if (pending) {
+            await TryRollbackPendingAsync(slot.SlotId, cancellationToken).ConfigureAwait(false);
+        }
+        return new GameLaunchResult(false,
+            (stopped ? "Der Client hat seine Startbereitschaft nicht bestätigt und wurde beendet." : "Der Client hat seine Startbereitschaft nicht bestätigt und ließ sich nicht beenden.") +
+            (pending ? " Die vorherige Version ist wieder aktiv." : ""));
+    }
+
     private static ProcessStartInfo CreateStartInfo(
         string executablePath,
         IReadOnlyList<string>? arguments,
