@@ -441,16 +441,16 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
     private void OnCoreStatusChanged(LauncherStatus status)
     {
         LauncherUiSnapshot current = Snapshot;
-        // RollingBack shows as Installing and Repaired as Ready; unknown core phases keep the
-        // current UI phase.
+        // UpToDate shows as Ready, Extracting and Activating as Installing; other core phases
+        // keep the current UI phase.
         LauncherPhase phase = status.Phase switch
         {
             MMO.Launcher.Core.LauncherPhase.Checking => LauncherPhase.Checking,
             MMO.Launcher.Core.LauncherPhase.UpdateAvailable => LauncherPhase.UpdateAvailable,
-            MMO.Launcher.Core.LauncherPhase.Ready or MMO.Launcher.Core.LauncherPhase.Repaired => LauncherPhase.Ready,
+            MMO.Launcher.Core.LauncherPhase.Ready or MMO.Launcher.Core.LauncherPhase.UpToDate => LauncherPhase.Ready,
             MMO.Launcher.Core.LauncherPhase.Downloading => LauncherPhase.Downloading,
             MMO.Launcher.Core.LauncherPhase.Verifying => LauncherPhase.Verifying,
-            MMO.Launcher.Core.LauncherPhase.Installing or MMO.Launcher.Core.LauncherPhase.RollingBack => LauncherPhase.Installing,
+            MMO.Launcher.Core.LauncherPhase.Extracting or MMO.Launcher.Core.LauncherPhase.Activating => LauncherPhase.Installing,
             MMO.Launcher.Core.LauncherPhase.Failed => LauncherPhase.Failed,
             _ => current.Phase
         };
@@ -516,7 +516,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
     {
         CatalogException { Failure: CatalogFailure.Expired } =>
             "Die signierten Updateinformationen sind abgelaufen. Bitte erneut versuchen.",
-        CatalogException { Failure: CatalogFailure.Untrusted or CatalogFailure.DigestMismatch } =>
+        CatalogException { Failure: CatalogFailure.UnknownSigningKey or CatalogFailure.InvalidSignature } =>
             "Die Updateinformationen konnten nicht authentifiziert werden. Es wurde nichts installiert.",
         CatalogException { Failure: CatalogFailure.Rollback } =>
             "Der Server bot ältere Updateinformationen an. Der Launcher hat das Downgrade blockiert.",
@@ -528,7 +528,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
     };
 
     /// <summary>
-    /// Untrusted and DigestMismatch both fall through to CATALOG_UNTRUSTED, matching the shared
+    /// UnknownSigningKey and InvalidSignature both fall through to CATALOG_UNTRUSTED, matching the shared
     /// message in Humanize.
     /// </summary>
     private static string ErrorCode(Exception exception) => exception switch
