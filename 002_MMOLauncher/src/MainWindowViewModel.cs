@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public string RemainingTimeText => snapshot.EstimatedRemaining is { } remaining ? remaining.ToString(@"hh\:mm\:ss", German) : "–";
 
     public bool HasError => snapshot.ErrorCode is not null;
-    public string ErrorText => $"{snapshot.StatusDetail} (Fehlercode {snapshot.ErrorCode})";
+    public string ErrorText => $"Fehlercode: {snapshot.ErrorCode}";
 
     public bool CanUpdate => Phase == LauncherPhase.UpdateAvailable;
     public bool CanPlay => Phase == LauncherPhase.Ready;
