@@ -50,7 +50,7 @@ public sealed class LauncherUpdateService
         DateTimeOffset now = DateTimeOffset.UtcNow;
         UpdateCatalog catalog = SignedCatalog.Verify(envelope, trustStore, validationPolicy, state, launcherVersion, now, out string catalogSha256);
         UpdateArtifact artifact = catalog.Artifacts.FirstOrDefault(candidate => candidate.Platform == SignedCatalog.CurrentPlatform)
-            ?? throw new CatalogException(CatalogFailure.UnsafeValue, $"The catalog offers no build for {SignedCatalog.CurrentPlatform}.");
+            ?? throw new CatalogException(CatalogFailure.UnsafeValue, $"Der Updatekatalog bietet keinen Client für {SignedCatalog.CurrentPlatform}.");
         state = await installationStore.RaiseMetadataFloorAsync(catalog.MetadataVersion, catalogSha256, cancellationToken).ConfigureAwait(false);
         bool updateAvailable = catalog.ReleaseId != state.CurrentReleaseId;
         Raise(updateAvailable ? LauncherPhase.UpdateAvailable : LauncherPhase.UpToDate,
@@ -124,14 +124,14 @@ public sealed class LauncherUpdateService
                 }
                 if (catalog.Length + read > validationPolicy.MaximumCatalogBytes)
                 {
-                    throw new CatalogException(CatalogFailure.Malformed, "The catalog is larger than allowed.");
+                    throw new CatalogException(CatalogFailure.Malformed, "Der Updatekatalog ist größer als erlaubt.");
                 }
                 catalog.Write(buffer, 0, read);
             }
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
-            throw new TimeoutException("The update catalog did not arrive in time.", exception);
+            throw new TimeoutException("Der Updatekatalog kam nicht rechtzeitig an.", exception);
         }
     }
 

@@ -57,7 +57,7 @@ static class SignedCatalog
     {
         if (envelopeBytes.Length > policy.MaximumCatalogBytes)
         {
-            throw new CatalogException(CatalogFailure.Malformed, "The catalog is larger than allowed.");
+            throw new CatalogException(CatalogFailure.Malformed, "Der Updatekatalog ist größer als erlaubt.");
         }
         SignedCatalogEnvelope envelope = Parse<SignedCatalogEnvelope>(envelopeBytes);
         byte[] payload, signature;
@@ -68,18 +68,18 @@ static class SignedCatalog
         }
         catch (FormatException exception)
         {
-            throw new CatalogException(CatalogFailure.Malformed, "The catalog envelope is not valid base64.", exception);
+            throw new CatalogException(CatalogFailure.Malformed, "Der Updatekatalog ist nicht lesbar.", exception);
         }
         if (!trustStore.TryGetPublicKeyPem(envelope.KeyId, out string publicKeyPem))
         {
-            throw new CatalogException(CatalogFailure.UnknownSigningKey, $"The catalog signing key '{envelope.KeyId}' is not trusted.");
+            throw new CatalogException(CatalogFailure.UnknownSigningKey, $"Dem Signaturschlüssel '{envelope.KeyId}' wird nicht vertraut.");
         }
         using (RSA key = RSA.Create())
         {
             key.ImportFromPem(publicKeyPem);
             if (!key.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             {
-                throw new CatalogException(CatalogFailure.InvalidSignature, "The catalog signature is invalid.");
+                throw new CatalogException(CatalogFailure.InvalidSignature, "Die Signatur des Updatekatalogs ist ungültig.");
             }
         }
         catalogSha256 = Convert.ToHexStringLower(SHA256.HashData(payload));
@@ -87,21 +87,21 @@ static class SignedCatalog
 
         if (catalog.SchemaVersion != 1)
         {
-            throw new CatalogException(CatalogFailure.UnsupportedSchema, $"Catalog schema {catalog.SchemaVersion} is not supported.");
+            throw new CatalogException(CatalogFailure.UnsupportedSchema, $"Katalogschema {catalog.SchemaVersion} wird nicht unterstützt.");
         }
         if (catalog.NotBeforeUtc > now + policy.AllowedClockSkew)
         {
-            throw new CatalogException(CatalogFailure.NotYetValid, "The catalog is not valid yet.");
+            throw new CatalogException(CatalogFailure.NotYetValid, "Der Updatekatalog ist noch nicht gültig.");
         }
         if (catalog.ExpiresUtc < now - policy.AllowedClockSkew)
         {
-            throw new CatalogException(CatalogFailure.Expired, "The catalog has expired.");
+            throw new CatalogException(CatalogFailure.Expired, "Der Updatekatalog ist abgelaufen.");
         }
         if (catalog.MetadataVersion < state.HighestMetadataVersion ||
             (catalog.MetadataVersion == state.HighestMetadataVersion && state.HighestMetadataSha256 is not null &&
              state.HighestMetadataSha256 != catalogSha256))
         {
-            throw new CatalogException(CatalogFailure.Rollback, $"Catalog metadata version {catalog.MetadataVersion} is older than one already seen.");
+            throw new CatalogException(CatalogFailure.Rollback, $"Katalogversion {catalog.MetadataVersion} ist älter als eine bereits gesehene.");
         }
         if (catalog.Artifacts.Count == 0 || catalog.Artifacts.Count > policy.MaximumArtifacts ||
             catalog.ReleaseNotes.Length > policy.MaximumReleaseNotesCharacters ||
@@ -109,11 +109,11 @@ static class SignedCatalog
             !catalog.Artifacts.All(artifact => IsSafe(artifact, policy)) ||
             !System.Version.TryParse(catalog.MinimumLauncherVersion, out Version? minimumLauncherVersion))
         {
-            throw new CatalogException(CatalogFailure.UnsafeValue, "The catalog holds an unsafe value.");
+            throw new CatalogException(CatalogFailure.UnsafeValue, "Der Updatekatalog enthält einen unsicheren Wert.");
         }
         if (minimumLauncherVersion > launcherVersion)
         {
-            throw new CatalogException(CatalogFailure.LauncherTooOld, $"This release needs launcher {minimumLauncherVersion} or newer.");
+            throw new CatalogException(CatalogFailure.LauncherTooOld, $"Dieser Release braucht Launcher {minimumLauncherVersion} oder neuer.");
         }
         return catalog;
     }
@@ -126,7 +126,7 @@ static class SignedCatalog
         }
         catch (JsonException exception)
         {
-            throw new CatalogException(CatalogFailure.Malformed, "The catalog is not well-formed.", exception);
+            throw new CatalogException(CatalogFailure.Malformed, "Der Updatekatalog ist nicht wohlgeformt.", exception);
         }
     }
 
