@@ -160,7 +160,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
                 null,
                 current?.Catalog.ReleaseNotes ?? Snapshot.ReleaseNotes));
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception)
         {
             PublishFailure("Update fehlgeschlagen", exception);
         }
@@ -396,10 +396,11 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
             Publish(ReadySnapshot(check, notesAreNew ? "Der Client ist aktuell. Das ist neu:" : "Der Client ist aktuell.", notesAreNew));
             return check;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // Rethrown so callers can tell cancellation apart from a failed check, which is
-            // published as Offline and yields null.
+            // Only a requested cancellation is rethrown, so callers can tell it apart from a failed
+            // check, which (a timeout that surfaces as a cancellation too) is published as Offline
+            // and yields null.
             throw;
         }
         catch (Exception exception)

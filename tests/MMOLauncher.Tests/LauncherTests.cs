@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
@@ -41,6 +43,25 @@ public sealed class LauncherTests
 
         Assert.Equal("Spielbereit", adapter.Snapshot.StatusTitle);
         Assert.Equal("r-now", (await new InstallationStore(root).LoadAsync(default)).CurrentReleaseId);
+    }
+
+    [Fact]
+    public async Task DownloadThatTimesOutEndsFailed()
+    {
+        // A client's HTTP timeout surfaces as a cancellation that nobody requested. The portal names
+        // the download's host after the Host header it is asked with, so the download goes to a
+        // listener that takes the connection and never answers.
+        using TcpListener silent = new(IPAddress.Loopback, 0);
+        silent.Start();
+        await using WebApplication portal = await UpdateTests.StartPortalAsync();
+        using HttpClient httpClient = new() { Timeout = TimeSpan.FromSeconds(2) };
+        httpClient.DefaultRequestHeaders.Host = silent.LocalEndpoint.ToString();
+        var store = new InstallationStore(CoreTests.NewRoot());
+        await using ProductionLauncherUiAdapter adapter = new(httpClient, UpdateTests.Service(portal, store, httpClient: httpClient), store, new GameClientLauncher(store));
+
+        await adapter.StartOrResumeUpdateAsync(default);
+
+        Assert.Equal((LauncherPhase.Failed, "Update fehlgeschlagen"), (adapter.Snapshot.Phase, adapter.Snapshot.StatusTitle));
     }
 
     [Fact]

@@ -21,12 +21,12 @@ public sealed class UpdateTests
 
     internal static string CatalogUrl(WebApplication portal) => portal.Urls.First() + "/catalog.json";
 
-    private static LauncherUpdateService Service(WebApplication portal, InstallationStore store, ICatalogTrustStore? trust = null, bool allowLoopbackHttp = true)
+    internal static LauncherUpdateService Service(WebApplication portal, InstallationStore store, ICatalogTrustStore? trust = null, bool allowLoopbackHttp = true, HttpClient? httpClient = null)
     {
         using RSA portalKey = RSA.Create();
         portalKey.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "test-catalog-key.pem")));
         trust ??= new CatalogTrustStore(new Dictionary<string, string> { [PortalKeyId] = portalKey.ExportSubjectPublicKeyInfoPem() });
-        return new LauncherUpdateService(new HttpClient(), new Uri(CatalogUrl(portal)), trust, store,
+        return new LauncherUpdateService(httpClient ?? new HttpClient(), new Uri(CatalogUrl(portal)), trust, store,
             new CatalogValidationPolicy { AllowLoopbackHttp = allowLoopbackHttp });
     }
 
