@@ -271,7 +271,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
                 ProgressFraction = 1
             });
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception)
         {
             PublishFailure("Spielstart fehlgeschlagen", exception);
         }
