@@ -198,7 +198,14 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         }
         // Cancel runs outside the lock because token callbacks execute synchronously and could
         // re-enter Publish.
-        operation?.Cancel();
+        try
+        {
+            operation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
+        }
         return ValueTask.CompletedTask;
     }
 
@@ -212,7 +219,14 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
             pauseRequested = false;
             operation = activeOperation;
         }
-        operation?.Cancel();
+        try
+        {
+            operation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
+        }
         return ValueTask.CompletedTask;
     }
 
@@ -306,7 +320,14 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         }
 
         updateService.StatusChanged -= OnCoreStatusChanged;
-        operation?.Cancel();
+        try
+        {
+            operation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
+        }
         await lifetime.CancelAsync().ConfigureAwait(false);
         // Waiting for the gate ensures the running operation has finished its finally block before
         // the sources and HttpClient are disposed.
