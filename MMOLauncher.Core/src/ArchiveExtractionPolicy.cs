@@ -1,6 +1,3 @@
-using System.Formats.Tar;
-using System.IO.Compression;
-
 namespace MMO.Launcher.Core;
 
 /// <summary>

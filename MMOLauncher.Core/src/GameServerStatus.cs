@@ -1,7 +1,6 @@
 namespace MMO.Launcher.Core;
 
 using System.Text.Json;
-using System.Text;
 
 public enum GameServerAvailability
 {
