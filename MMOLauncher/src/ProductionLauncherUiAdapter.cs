@@ -12,7 +12,7 @@ namespace MMO.Launcher;
 /// </summary>
 public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisposable
 {
-    private readonly System.Net.Http.HttpClient httpClient;
+    private readonly HttpClient httpClient;
     private readonly LauncherUpdateService updateService;
     private readonly InstallationStore installationStore;
     private readonly GameClientLauncher gameLauncher;
@@ -45,7 +45,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
     private bool disposed;
 
     public ProductionLauncherUiAdapter(
-        System.Net.Http.HttpClient httpClient,
+        HttpClient httpClient,
         LauncherUpdateService updateService,
         InstallationStore installationStore,
         GameClientLauncher gameLauncher)
@@ -360,8 +360,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
             // During disposal nothing is published, since Publish would ignore it anyway.
             if (!lifetime.IsCancellationRequested)
             {
-                LauncherUiSnapshot current = Snapshot;
-                Publish(current with
+                Publish(Snapshot with
                 {
                     Phase = LauncherPhase.Offline,
                     StatusTitle = "Updateprüfung abgebrochen",
@@ -499,8 +498,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
 
     private void PublishFailure(string title, Exception exception)
     {
-        LauncherUiSnapshot current = Snapshot;
-        Publish(current with
+        Publish(Snapshot with
         {
             Phase = LauncherPhase.Failed,
             StatusTitle = title,
@@ -544,7 +542,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
             "Der Server bot ältere Updateinformationen an. Der Launcher hat das Downgrade blockiert.",
         HttpRequestException =>
             "Die Verbindung zum Update-Server ist fehlgeschlagen. Bereits geladene Daten bleiben für Retry erhalten.",
-        System.IO.IOException =>
+        IOException =>
             "Das Update konnte nicht sicher auf dem Datenträger gespeichert werden: " + exception.Message,
         _ => exception.Message
     };
@@ -559,7 +557,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         CatalogException { Failure: CatalogFailure.Rollback } => "CATALOG_ROLLBACK_BLOCKED",
         CatalogException => "CATALOG_UNTRUSTED",
         HttpRequestException => "UPDATE_NETWORK_ERROR",
-        System.IO.IOException => "UPDATE_STORAGE_ERROR",
+        IOException => "UPDATE_STORAGE_ERROR",
         _ => "UPDATER_FAILED"
     };
 }
