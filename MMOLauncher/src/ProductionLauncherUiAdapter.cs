@@ -198,14 +198,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         }
         // Cancel runs outside the lock because token callbacks execute synchronously and could
         // re-enter Publish.
-        try
-        {
-            operation?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
-        }
+        Cancel(operation);
         return ValueTask.CompletedTask;
     }
 
@@ -219,14 +212,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
             pauseRequested = false;
             operation = activeOperation;
         }
-        try
-        {
-            operation?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
-        }
+        Cancel(operation);
         return ValueTask.CompletedTask;
     }
 
@@ -320,14 +306,7 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         }
 
         updateService.StatusChanged -= OnCoreStatusChanged;
-        try
-        {
-            operation?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
-        }
+        Cancel(operation);
         await lifetime.CancelAsync().ConfigureAwait(false);
         // Waiting for the gate ensures the running operation has finished its finally block before
         // the sources and HttpClient are disposed.
@@ -522,6 +501,18 @@ public sealed class ProductionLauncherUiAdapter : ILauncherUiAdapter, IAsyncDisp
         // The handler runs outside the lock so subscribers may read Snapshot or call back without
         // deadlocking.
         handler?.Invoke(this, next);
+    }
+
+    private static void Cancel(CancellationTokenSource? operation)
+    {
+        try
+        {
+            operation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The operation ended and disposed its source meanwhile; there is nothing left to cancel.
+        }
     }
 
     private void ThrowIfDisposed()
